@@ -1,0 +1,12 @@
+/*
+ * Names one side of a rectangle: top, bottom, left or right.
+ */
+namespace LiquidGlass.Wpf;
+
+public enum GlassEdge
+{
+    Top,
+    Bottom,
+    Left,
+    Right,
+}
