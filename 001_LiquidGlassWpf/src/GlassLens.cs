@@ -77,6 +77,45 @@ public sealed class GlassLens : FrameworkElement
         FocusableProperty.OverrideMetadata(typeof(GlassLens), new FrameworkPropertyMetadata(false));
     }
 
+    /// <summary>
+    /// Builds the three children: the copy host, whose root holds the frame around the backdrop
+    /// copies, the clip host carrying the shader over its bounds rectangle, and the overlay.
+    /// </summary>
+    public GlassLens()
+    {
+        _sources = new Grid();
+        // SetFrost swaps the frame's child for the blur chain; without frost it is the copies.
+        _frame = new Border { Child = _sources };
+        _copyRoot = new Border { Child = _frame };
+        _copyHost = new Border { Child = _copyRoot };
+
+        // The brush draws the root, not the host, so the copies still reach the shader while the
+        // host is at opacity 0 in shader mode.
+        _input = new VisualBrush(_copyRoot)
+        {
+            ViewboxUnits = BrushMappingMode.Absolute,
+            ViewportUnits = BrushMappingMode.RelativeToBoundingBox,
+            Viewport = new Rect(0, 0, 1, 1),
+            Stretch = Stretch.Fill,
+            TileMode = TileMode.None,
+            AutoLayoutContent = false,
+        };
+
+        // The effect shades only what its element draws, so a transparent rectangle gives it the
+        // whole lens rectangle to work over.
+        _effectBounds = new Rectangle { Fill = Brushes.Transparent };
+        _effectHost = new Border { Child = _effectBounds };
+        _clipHost = new Border { Child = _effectHost };
+        _overlay = new LensOverlay(this);
+
+        AddVisualChild(_copyHost);
+        AddVisualChild(_clipHost);
+        AddVisualChild(_overlay);
+
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
+
     public GlassRadius Radius
     {
         get => (GlassRadius)GetValue(RadiusProperty);
@@ -421,7 +460,7 @@ public sealed class GlassLens : FrameworkElement
 
         var b = ShapeBounds;
         var scale = GlassResolve.Scale(this);
-        var frosted = Material == GlassMaterial.Frosted;
+        var frosted = Material == GlassMaterial.Regular;
         var frostRadii = frosted ? BlurPasses.Radii(FrostSigma, scale) : [];
         // The pad is the frost chain's reach plus one, rounded up to whole device pixels at the
         // current scale.
@@ -598,7 +637,7 @@ public sealed class GlassLens : FrameworkElement
         _shader.LensGeometry = new Point4D(_lensRect.Width, _lensRect.Height, shape.Width, shape.Height);
         _shader.ShapeOptics = new Point4D(parameters.Extent, parameters.Exponent, ResolvedRefraction, 0);
         _shader.MaterialOptics = new Point4D(
-            Material == GlassMaterial.Frosted ? 1 : 0,
+            Material == GlassMaterial.Regular ? 1 : 0,
             IsDark ? 1 : 0,
             _nested ? 1 : 0,
             IncreaseContrast ? 1 : 0);

@@ -163,7 +163,7 @@ namespace LiquidGlass.Wpf
         bool IGlassAnimation.Tick(double dt)
         {
             if (_panel is null) return false;
-            if (GlassResolve.Motion(this) == GlassMotion.Off) _morph.Jump(_morph.Target);
+            if (GlassResolve.Motion(this) == GlassMotion.None) _morph.Jump(_morph.Target);
             else _morph.Step(dt);
             Morph(_morph.Value);
             bool settled = _morph.IsSettled;
@@ -324,7 +324,7 @@ namespace LiquidGlass.Wpf
             // Dismiss handlers are attached on every open and removed at the start of every Close.
             HookDismiss();
             GlassMotion motion = GlassResolve.Motion(this);
-            if (motion != GlassMotion.Off && _layer is not null)
+            if (motion != GlassMotion.None && _layer is not null)
             {
                 // Morph runs once right away so the panel first appears at the trigger's rect,
                 // before the frame loop delivers its first tick.
@@ -365,7 +365,7 @@ namespace LiquidGlass.Wpf
             // There is no animation when the close is immediate, when motion is off, or on the
             // Popup path. Otherwise the spring eases back to 0, and Tick detaches the panel once
             // it settles.
-            if (immediately || motion == GlassMotion.Off || _layer is null)
+            if (immediately || motion == GlassMotion.None || _layer is null)
             {
                 _morph.Jump(0);
                 Detach();

@@ -27,7 +27,7 @@ public class GlassSurface : ContentControl
     /// </summary>
     public static readonly DependencyProperty MaterialProperty =
         GlassScene.MaterialProperty.AddOwner(typeof(GlassSurface),
-            new FrameworkPropertyMetadata(GlassMaterial.Default,
+            new FrameworkPropertyMetadata(GlassMaterial.Regular,
                 FrameworkPropertyMetadataOptions.Inherits));
 
     public static readonly DependencyProperty AppearanceProperty =
@@ -256,7 +256,7 @@ public class GlassSurface : ContentControl
         // GlassShape.Field works from the centre, so a 100×40 surface clicked at (50, 20) is
         // tested at (0, 0).
         Point centered = new(point.X - (size.Width / 2), point.Y - (size.Height / 2));
-        ShapeField field = GlassShape.Field(centered.X, centered.Y, size.Width, size.Height, shape);
+        ShapeSample field = GlassShape.Field(centered.X, centered.Y, size.Width, size.Height, shape);
 
         // A distance of zero or less is on or inside the rounded edge, so clicks in the cut-off
         // corners fall through.
@@ -329,7 +329,7 @@ public class GlassSurface : ContentControl
     }
 
     // Animates the rim rectangle to each confirmed layout change with the layout spring,
-    // per axis. Measured against the scene origin. Motion Off needs none.
+    // per axis. Measured against the scene origin. Motion None needs none.
     private sealed class FluidShape : IGlassAnimation
     {
         private readonly GlassSurface _surface;
@@ -441,7 +441,7 @@ public class GlassSurface : ContentControl
 
             // No motion, an empty new size or an empty old size snaps straight to the new
             // rectangle; a surface growing from zero width never springs out of nothing.
-            if (motion == GlassMotion.Off || size.Width <= 0 || size.Height <= 0 || oldSize.Width <= 0)
+            if (motion == GlassMotion.None || size.Width <= 0 || size.Height <= 0 || oldSize.Width <= 0)
             {
                 GlassFrameLoop.Stop(this);
                 _surface.Lens?.SetShape(null);

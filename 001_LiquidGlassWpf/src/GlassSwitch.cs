@@ -78,7 +78,7 @@ public class GlassSwitch : System.Windows.Controls.Primitives.ToggleButton, IGla
         _appearance = new GlassAppearanceTracker(
             this,
             () => null,
-            update: UpdateTrack);
+            changed: UpdateTrack);
 
         GlassFocus.Track(this);
 
@@ -305,7 +305,7 @@ public class GlassSwitch : System.Windows.Controls.Primitives.ToggleButton, IGla
         }
 
         // Snaps when asked, on first placement, or when motion is off.
-        if (!animate || !_positioned || GlassResolve.Motion(this) == GlassMotion.Off)
+        if (!animate || !_positioned || GlassResolve.Motion(this) == GlassMotion.None)
         {
             _positioned = true;
             _position = Target();
@@ -365,7 +365,7 @@ public class GlassSwitch : System.Windows.Controls.Primitives.ToggleButton, IGla
         }
 
         // Clearing the animation first lets the new local colour show at once.
-        if (GlassResolve.Motion(this) == GlassMotion.Off || !IsLoaded)
+        if (GlassResolve.Motion(this) == GlassMotion.None || !IsLoaded)
         {
             _trackBrush.BeginAnimation(SolidColorBrush.ColorProperty, null);
             _trackBrush.Color = target;

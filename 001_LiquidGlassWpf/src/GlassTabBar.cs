@@ -38,7 +38,7 @@ public class GlassTabBar : ListBox, IGlassAnimation
     /// </summary>
     public static readonly DependencyProperty MaterialProperty =
         GlassSurface.MaterialProperty.AddOwner(typeof(GlassTabBar),
-            new FrameworkPropertyMetadata(GlassMaterial.Automatic,
+            new FrameworkPropertyMetadata(GlassMaterial.Regular,
                 FrameworkPropertyMetadataOptions.Inherits));
 
     public static readonly DependencyProperty AppearanceProperty =
@@ -48,7 +48,7 @@ public class GlassTabBar : ListBox, IGlassAnimation
 
     public static readonly DependencyProperty MotionProperty =
         GlassSurface.MotionProperty.AddOwner(typeof(GlassTabBar),
-            new FrameworkPropertyMetadata(GlassMotion.Automatic,
+            new FrameworkPropertyMetadata(GlassMotion.Full,
                 FrameworkPropertyMetadataOptions.Inherits));
 
     /// <summary>
@@ -309,10 +309,10 @@ public class GlassTabBar : ListBox, IGlassAnimation
 
         Place();
 
-        // Stretch appears only with Automatic motion. It grows with the lens speed, is capped at
+        // Stretch appears only with Full motion. It grows with the lens speed, is capped at
         // 0.2 and is scaled by 0.6 outside a drag. Example: velocity 400 gives 0.14, then 0.084
         // without a drag, so along is 1.084 and across is about 0.960.
-        var stretch = motion != GlassMotion.Automatic ? 0
+        var stretch = motion != GlassMotion.Full ? 0
             : Math.Min(0.2, Math.Abs(_pos.Velocity) * 0.00035) * (_drag != null ? 1.0 : 0.6);
         var along = 1 + stretch;
         var across = 1 / Math.Sqrt(1 + stretch);

@@ -48,7 +48,7 @@ public sealed class GlassValueThumb : FrameworkElement, IGlassAnimation
     /// <summary>
     /// The lens starts hidden and is shown only while progress is above 0.001.
     /// </summary>
-    private readonly GlassSurface _lens = new() { Material = GlassMaterial.Neutral, Radius = GlassRadius.Capsule, IsHitTestVisible = false, Visibility = Visibility.Hidden };
+    private readonly GlassSurface _lens = new() { Material = GlassMaterial.Clear, Radius = GlassRadius.Capsule, IsHitTestVisible = false, Visibility = Visibility.Hidden };
     private readonly ScaleTransform _stretch = new();
     private readonly DropShadowEffect _shadow = new()
     {
@@ -123,9 +123,9 @@ public sealed class GlassValueThumb : FrameworkElement, IGlassAnimation
 
     protected override Size ArrangeOverride(Size finalSize)
     {
-        // The thumb grows only under Enhanced motion. Under any other motion setting the body
+        // The thumb grows only under Full motion. Under any other motion setting the body
         // matches the slot exactly.
-        double t = GlassResolve.Motion(this) == GlassMotion.Enhanced ? _progress : 0;
+        double t = GlassResolve.Motion(this) == GlassMotion.Full ? _progress : 0;
         double growX = GrowX * t;
         double growY = GrowY * t;
         // For a 20x20 slot with the default GrowX of 2.5, GrowY of 2 and progress 1, the body is
@@ -152,7 +152,7 @@ public sealed class GlassValueThumb : FrameworkElement, IGlassAnimation
     {
         _clock += dt;
         var motion = GlassResolve.Motion(this);
-        bool react = motion == GlassMotion.Enhanced;
+        bool react = motion == GlassMotion.Full;
         // Age is measured before _progress changes, from the last call to Lift.
         double age = _clock - _transitionTime;
         if (motion == GlassMotion.Reduced)
@@ -215,10 +215,10 @@ public sealed class GlassValueThumb : FrameworkElement, IGlassAnimation
         }
         else
         {
-            // A release within 0.08 of the press, before progress passes half and under Enhanced
+            // A release within 0.08 of the press, before progress passes half and under Full
             // motion, counts as a quick tap. It plays the tap envelope instead of a plain fade
             // back.
-            _pulse = _clock - _pressStart < 0.08 && _progress < 0.5 && GlassResolve.Motion(this) == GlassMotion.Enhanced;
+            _pulse = _clock - _pressStart < 0.08 && _progress < 0.5 && GlassResolve.Motion(this) == GlassMotion.Full;
         }
         _transitionTime = _clock;
         // The new transition starts from the current progress, so reversing in mid-flight does not

@@ -7,7 +7,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using LiquidGlass.Wpf.Controls;
 
 namespace LiquidGlass.Wpf.Rendering;
 

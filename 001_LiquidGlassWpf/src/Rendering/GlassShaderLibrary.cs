@@ -12,7 +12,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Media.Effects;
-using LiquidGlass.Rendering;
 
 namespace LiquidGlass.Wpf.Rendering;
 

@@ -1,0 +1,73 @@
+/*
+ * A push button drawn as an interactive glass surface. Size picks its height and IsIconOnly makes
+ * it a circle, both read by its template. The template's glass surface takes its press response
+ * from the button's own mouse and keyboard input, and a button that is a GlassMenu's trigger
+ * reports the menu's expand and collapse to UI Automation.
+ */
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using LiquidGlass.Wpf.Rendering;
+
+namespace LiquidGlass.Wpf;
+
+[TemplatePart(Name = SurfacePart, Type = typeof(GlassSurface))]
+public class GlassButton : Button
+{
+    public static readonly DependencyProperty SizeProperty = DependencyProperty.Register(
+        nameof(Size), typeof(GlassButtonSize), typeof(GlassButton),
+        new FrameworkPropertyMetadata(GlassButtonSize.Regular));
+
+    public static readonly DependencyProperty IsIconOnlyProperty = DependencyProperty.Register(
+        nameof(IsIconOnly), typeof(bool), typeof(GlassButton),
+        new FrameworkPropertyMetadata(false));
+
+    private const string SurfacePart = "PART_Surface";
+
+    static GlassButton()
+    {
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(GlassButton),
+            new FrameworkPropertyMetadata(typeof(GlassButton)));
+    }
+
+    public GlassButton()
+    {
+        // The template's focus ring follows GlassScene.IsFocusVisible, which this keeps to
+        // keyboard focus.
+        GlassFocus.Track(this);
+    }
+
+    public GlassButtonSize Size
+    {
+        get => (GlassButtonSize)GetValue(SizeProperty);
+        set => SetValue(SizeProperty, value);
+    }
+
+    /// <summary>A square, fully rounded button that shows only an icon.</summary>
+    public bool IsIconOnly
+    {
+        get => (bool)GetValue(IsIconOnlyProperty);
+        set => SetValue(IsIconOnlyProperty, value);
+    }
+
+    public override void OnApplyTemplate()
+    {
+        base.OnApplyTemplate();
+
+        // The surface sits under the button's content, so it is handed the button as the element
+        // whose presses it answers.
+        if (GetTemplateChild(SurfacePart) is GlassSurface surface)
+        {
+            surface.InputSource = this;
+        }
+    }
+
+    /// <summary>
+    /// A menu's trigger gets the peer that adds expand and collapse; any other button the ordinary
+    /// button peer.
+    /// </summary>
+    protected override AutomationPeer OnCreateAutomationPeer() =>
+        TemplatedParent is GlassMenu menu
+            ? new GlassMenuTriggerAutomationPeer(this, menu)
+            : new ButtonAutomationPeer(this);
+}
