@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace LiquidGlass.Example;
+
+public partial class App : Application
+{
+}
