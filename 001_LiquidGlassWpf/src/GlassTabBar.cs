@@ -24,8 +24,8 @@ namespace LiquidGlass.Wpf;
 /// Segmented tab bar with a floating glass lens that glides between items
 /// and can be dragged (with elastic stretch) to pick a tab. The lens is a
 /// <see cref="GlassSurface"/> living inside a canvas host, positioned through
-/// <see cref="Spring"/>s; with <c>GlassMotion.Reduced</c> it snaps to the
-/// selected item.
+/// <see cref="Spring"/>s; with <c>GlassMotion.Reduced</c> or <c>GlassMotion.None</c>
+/// it snaps to the selected item.
 /// </summary>
 [TemplatePart(Name = SurfacePart, Type = typeof(GlassSurface))]
 [TemplatePart(Name = LensPart, Type = typeof(GlassSurface))]
@@ -266,7 +266,7 @@ public class GlassTabBar : ListBox, IGlassAnimation
         }
 
         var motion = GlassResolve.Motion(this);
-        if (!_ready || motion == GlassMotion.Reduced)
+        if (!_ready || motion is GlassMotion.Reduced or GlassMotion.None)
         {
             Jump(selected);
             // Readiness waits until the selected container has a real length, so an unsized first
@@ -368,12 +368,12 @@ public class GlassTabBar : ListBox, IGlassAnimation
     protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         base.OnPreviewMouseLeftButtonDown(e);
-        if (_lensHost is null || GlassResolve.Motion(this) == GlassMotion.Reduced)
+        if (_lensHost is null || GlassResolve.Motion(this) is GlassMotion.Reduced or GlassMotion.None)
         {
             return;
         }
 
-        // Presses count only on enabled tab containers, and only when motion is not Reduced.
+        // Presses count only on enabled tab containers, and only when motion is neither Reduced nor None.
         if (ContainerFromElement((DependencyObject)e.OriginalSource) is not GlassTabBarItem { IsEnabled: true } item)
         {
             return;

@@ -155,9 +155,9 @@ public sealed class GlassValueThumb : FrameworkElement, IGlassAnimation
         bool react = motion == GlassMotion.Full;
         // Age is measured before _progress changes, from the last call to Lift.
         double age = _clock - _transitionTime;
-        if (motion == GlassMotion.Reduced)
+        if (motion is GlassMotion.Reduced or GlassMotion.None)
         {
-            // Reduced motion snaps straight to the target with no easing.
+            // Reduced and no motion snap straight to the target with no easing.
             _progress = _transitionTo;
         }
         else if (_pulse)
