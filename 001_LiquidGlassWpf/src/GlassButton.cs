@@ -1,7 +1,8 @@
 /*
  * A push button drawn as an interactive glass surface. Size picks its height and IsIconOnly makes
  * it a circle, both read by its template. The template's glass surface takes its press response
- * from the button's own mouse and keyboard input, and a button that is a GlassMenu's trigger
+ * from the button's own mouse and keyboard input, and its label the surface's ContentForeground
+ * unless a Foreground is set on the button itself. A button that is a GlassMenu's trigger
  * reports the menu's expand and collapse to UI Automation.
  */
 using System.Windows;
@@ -23,6 +24,8 @@ public class GlassButton : Button
         new FrameworkPropertyMetadata(false));
 
     private const string SurfacePart = "PART_Surface";
+
+    private GlassSurface? _surface;
 
     static GlassButton()
     {
@@ -56,9 +59,41 @@ public class GlassButton : Button
 
         // The surface sits under the button's content, so it is handed the button as the element
         // whose presses it answers.
-        if (GetTemplateChild(SurfacePart) is GlassSurface surface)
+        _surface = GetTemplateChild(SurfacePart) as GlassSurface;
+        if (_surface is not null)
         {
-            surface.InputSource = this;
+            _surface.InputSource = this;
+        }
+        UpdateSurfaceForeground();
+    }
+
+    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.Property == ForegroundProperty)
+        {
+            UpdateSurfaceForeground();
+        }
+    }
+
+    /// <summary>
+    /// The label inherits the surface's Foreground, which is the surface's ContentForeground.
+    /// Default, inherited and default-style values leave it so; any value set on the button itself
+    /// is passed on.
+    /// </summary>
+    private void UpdateSurfaceForeground()
+    {
+        if (_surface is null)
+        {
+            return;
+        }
+        if (DependencyPropertyHelper.GetValueSource(this, ForegroundProperty).BaseValueSource is BaseValueSource.Default or BaseValueSource.Inherited or BaseValueSource.DefaultStyle or BaseValueSource.DefaultStyleTrigger)
+        {
+            _surface.ClearValue(ForegroundProperty);
+        }
+        else
+        {
+            _surface.Foreground = Foreground;
         }
     }
 
