@@ -77,23 +77,14 @@ public class GlassButton : Button
     }
 
     /// <summary>
-    /// The label inherits the surface's Foreground, which is the surface's ContentForeground.
-    /// Default, inherited and default-style values leave it so; any value set on the button itself
-    /// is passed on.
+    /// The label inherits the surface's Foreground, which is the surface's ContentForeground
+    /// unless a Foreground set on the button itself is passed on.
     /// </summary>
     private void UpdateSurfaceForeground()
     {
-        if (_surface is null)
+        if (_surface is not null)
         {
-            return;
-        }
-        if (DependencyPropertyHelper.GetValueSource(this, ForegroundProperty).BaseValueSource is BaseValueSource.Default or BaseValueSource.Inherited or BaseValueSource.DefaultStyle or BaseValueSource.DefaultStyleTrigger)
-        {
-            _surface.ClearValue(ForegroundProperty);
-        }
-        else
-        {
-            _surface.Foreground = Foreground;
+            GlassResolve.PassOwnValue(this, _surface, ForegroundProperty);
         }
     }
 

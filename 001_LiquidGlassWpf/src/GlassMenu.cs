@@ -222,10 +222,7 @@ namespace LiquidGlass.Wpf
             if (_trigger is null) return;
             // Default, inherited and default-style values leave the trigger its own;
             // any value set on the menu itself is passed on.
-            if (DependencyPropertyHelper.GetValueSource(this, FontSizeProperty).BaseValueSource is BaseValueSource.Default or BaseValueSource.Inherited or BaseValueSource.DefaultStyle or BaseValueSource.DefaultStyleTrigger)
-                _trigger.ClearValue(FontSizeProperty);
-            else
-                _trigger.FontSize = FontSize;
+            GlassResolve.PassOwnValue(this, _trigger, FontSizeProperty);
         }
 
         // Default, inherited and default-style values leave the trigger its own;
@@ -233,10 +230,7 @@ namespace LiquidGlass.Wpf
         private void UpdateTriggerForeground()
         {
             if (_trigger is null) return;
-            if (DependencyPropertyHelper.GetValueSource(this, ForegroundProperty).BaseValueSource is BaseValueSource.Default or BaseValueSource.Inherited or BaseValueSource.DefaultStyle or BaseValueSource.DefaultStyleTrigger)
-                _trigger.ClearValue(ForegroundProperty);
-            else
-                _trigger.Foreground = Foreground;
+            GlassResolve.PassOwnValue(this, _trigger, ForegroundProperty);
         }
 
         // IsOpen may be set before the template is applied or the control is loaded;

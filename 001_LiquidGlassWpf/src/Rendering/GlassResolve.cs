@@ -1,6 +1,7 @@
 /*
  * Resolves each ambient surface setting from the scene's attached values, falling back to Windows'
  * settings where the scene gives none, and derives spring options and pixel rounding from them.
+ * It also passes a value set on a control itself on to one of its template parts.
  * For example, CeilToPixels(10, 1.25) rounds 12.5 up to 13 and returns 10.4, and a length of
  * 8.0000000001 at scale 1.5 stays 8.
  */
@@ -70,6 +71,23 @@ internal static class GlassResolve
     /// </summary>
     public static SpringOptions Spring(SpringOptions spring, GlassMotion motion) =>
         motion != GlassMotion.Full ? GlassSprings.Reduced(spring) : spring;
+
+    /// <summary>
+    /// Passes a value of <paramref name="property"/> that is set on <paramref name="from"/> itself
+    /// on to <paramref name="to"/>. Default, inherited and default-style values count as unset and
+    /// leave <paramref name="to"/> its own.
+    /// </summary>
+    public static void PassOwnValue(DependencyObject from, DependencyObject to, DependencyProperty property)
+    {
+        if (DependencyPropertyHelper.GetValueSource(from, property).BaseValueSource is BaseValueSource.Default or BaseValueSource.Inherited or BaseValueSource.DefaultStyle or BaseValueSource.DefaultStyleTrigger)
+        {
+            to.ClearValue(property);
+        }
+        else
+        {
+            to.SetValue(property, from.GetValue(property));
+        }
+    }
 
     /// <summary>The dpi scale of the monitor a visual is on, detached visuals read as 1.</summary>
     public static double Scale(Visual visual)
