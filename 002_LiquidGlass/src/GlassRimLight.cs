@@ -11,7 +11,7 @@ using System;
 namespace LiquidGlass
 {
     /// <summary>
-    /// The straight-alpha overlays composited after blur, tint and saturation.
+    /// The premultiplied overlays composited after blur, tint and saturation.
     /// The order is an optical stack: highlight, inner shadow, right edge, then left edge.
     /// </summary>
     public static class GlassRimLight
@@ -26,7 +26,10 @@ namespace LiquidGlass
         private static readonly double DiffuseCos = Math.Cos(Spread * 0.65);
         private static readonly double SideCos = Math.Cos(SideSpread);
 
-        /// <summary>Premultiplicable straight-alpha overlay color at one visual-space sample.</summary>
+        /// <summary>
+        /// Premultiplied overlay color at one visual-space sample: the channels already carry the
+        /// light's alpha, as a Pbgra32 bitmap and the shader's over blend expect.
+        /// </summary>
         public static Rgba Overlay(double distance, double normalX, double normalY, bool dark,
             double pixel, Rgb? tint = null)
         {

@@ -11,7 +11,7 @@ using System;
 namespace LiquidGlass
 {
     /// <summary>
-    /// An oversampled straight-alpha BGRA overlay of the complete layered rim: highlight reflection,
+    /// An oversampled premultiplied BGRA overlay of the complete layered rim: highlight reflection,
     /// inner shadow, right edge, then left edge. Callers can draw one cached bitmap instead of
     /// several primitives each frame.
     /// </summary>
