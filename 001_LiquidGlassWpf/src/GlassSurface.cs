@@ -441,7 +441,7 @@ public class GlassSurface : ContentControl
 
             // No motion, an empty new size or an empty old size snaps straight to the new
             // rectangle; a surface growing from zero width never springs out of nothing.
-            if (motion == GlassMotion.None || size.Width <= 0 || size.Height <= 0 || oldSize.Width <= 0)
+            if (motion == GlassMotion.None || size.Width <= 0 || size.Height <= 0 || oldSize.Width <= 0 || oldSize.Height <= 0)
             {
                 GlassFrameLoop.Stop(this);
                 _surface.Lens?.SetShape(null);

@@ -82,8 +82,10 @@ public class GlassSwitch : System.Windows.Controls.Primitives.ToggleButton, IGla
 
         GlassFocus.Track(this);
 
-        // Stops the knob animation when the switch leaves the tree.
+        // Stops the knob animation when the switch leaves the tree, and resumes it on return, so a
+        // knob unloaded mid-slide still reaches its end.
         Unloaded += (_, _) => GlassFrameLoop.Stop(this);
+        Loaded += (_, _) => MoveThumb(animate: true);
     }
 
     static GlassSwitch()

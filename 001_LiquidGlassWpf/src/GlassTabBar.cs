@@ -262,6 +262,8 @@ public class GlassTabBar : ListBox, IGlassAnimation
     {
         if (SelectedBox() is not { } selected || _lens is null)
         {
+            // Place still hides the lens once nothing is selected.
+            Place();
             return false;
         }
 

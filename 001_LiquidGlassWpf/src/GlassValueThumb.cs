@@ -92,8 +92,9 @@ public sealed class GlassValueThumb : FrameworkElement, IGlassAnimation
 
         // Each handler is removed before it is added, so repeated Loaded events never subscribe
         // twice. The static settings event is unsubscribed in Unloaded so it does not keep the
-        // thumb alive.
-        Loaded += delegate { LayoutUpdated -= OnLayoutUpdated; LayoutUpdated += OnLayoutUpdated; GlassSystemSettings.Changed -= OnSettingsChanged; GlassSystemSettings.Changed += OnSettingsChanged; UpdateVisuals(); };
+        // thumb alive. Loaded restarts the loop that Unloaded stopped, so a transition cut off
+        // there finishes.
+        Loaded += delegate { LayoutUpdated -= OnLayoutUpdated; LayoutUpdated += OnLayoutUpdated; GlassSystemSettings.Changed -= OnSettingsChanged; GlassSystemSettings.Changed += OnSettingsChanged; UpdateVisuals(); GlassFrameLoop.Start(this); };
         Unloaded += delegate { LayoutUpdated -= OnLayoutUpdated; GlassSystemSettings.Changed -= OnSettingsChanged; GlassFrameLoop.Stop(this); };
 
         UpdateVisuals();
@@ -283,9 +284,10 @@ public sealed class GlassValueThumb : FrameworkElement, IGlassAnimation
     private void OnLayoutUpdated(object? sender, EventArgs e)
     {
         if (!IsLifted) return;
-        var center = Center();
-        // When a dragged thumb moves by more than 0.01 from its last recorded centre, the loop
-        // restarts so the velocity stretch follows it.
-        if (center is { } now && _lastCenter is { } last && (now - last).Length > .01) GlassFrameLoop.Start(this);
+        if (Center() is not { } now) return;
+        // An idle loop has cleared the last centre, so this pass records it. When a dragged thumb
+        // then moves by more than 0.01 from it, the loop restarts so the velocity stretch follows it.
+        if (_lastCenter is not { } last) _lastCenter = now;
+        else if ((now - last).Length > .01) GlassFrameLoop.Start(this);
     }
 }
