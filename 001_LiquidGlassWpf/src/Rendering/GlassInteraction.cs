@@ -375,8 +375,7 @@ internal sealed class GlassInteraction : IGlassAnimation
 
     void Release()
     {
-        // Without a pointer press this does nothing, so Detach and the capture handlers may call
-        // it unconditionally.
+        // Without a pointer press this does nothing.
         if (!_pointer) return;
         _pointer = false;
         if (_capturedByUs && Mouse.Captured == _input) _input.ReleaseMouseCapture();
