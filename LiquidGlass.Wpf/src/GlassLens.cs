@@ -478,13 +478,13 @@ public sealed class GlassLens : FrameworkElement
                 // Frost also needs room for the fill kernel's reach.
                 halo += 4 * FrostFillKernel.For(IsDark).Spacing + 1;
             }
-            var margin = GlassResolve.CeilToPixels(Math.Max(halo, 3), scale);
+            var margin = GlassResolve.CeilToPixels(Math.Max(halo, RimReach), scale);
 
             _lensRect = Inflate(b, margin);
             _effectHost.Effect = EnsureShader();
             // The clip is the shape moved into lens-rectangle coordinates and widened by 3 through
             // GlassGeometry.Inflate, so only the shaded shape shows.
-            _clipHost.Clip = GlassGeometry.Inflate(Offset(b, _lensRect), Radius, 3d);
+            _clipHost.Clip = GlassGeometry.Inflate(Offset(b, _lensRect), Radius, RimReach);
             _clipHost.Visibility = Visibility.Visible;
             // With opacity 0 the copies stay in the tree but are not drawn directly; the clip host
             // shows the shaded result.

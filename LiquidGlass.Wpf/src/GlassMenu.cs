@@ -129,7 +129,7 @@ namespace LiquidGlass.Wpf
         {
             // The tracker reads Tint and the resolved PanelMaterial through lambdas, so each
             // Update sees the values current at that moment.
-            _appearance = new GlassAppearanceTracker(this, () => Tint, null, () => GlassResolve.Material(this, PanelMaterial), 0.6);
+            _appearance = new GlassAppearanceTracker(this, () => Tint, null, () => GlassResolve.Material(this, PanelMaterial), GlassOptics.MenuLegibility);
             // Loaded retries an open that was requested earlier. Unloaded closes without animation
             // and takes the panel out of its layer or Popup, so it does not stay behind in the
             // scene.
@@ -455,7 +455,7 @@ namespace LiquidGlass.Wpf
             // the old fixed size instead of the content's. The bound of 12 leaves one Gap on each
             // side of the scene.
             _panel.ClearValue(FrameworkElement.HeightProperty);
-            _panel.Measure(new Size(Math.Max(0.0, scene.ActualWidth - 12), Math.Max(0.0, scene.ActualHeight - 12)));
+            _panel.Measure(new Size(Math.Max(0.0, scene.ActualWidth - 2 * Gap), Math.Max(0.0, scene.ActualHeight - 2 * Gap)));
             // Width is the largest of the desired width, MinPanelWidth and the trigger's width. A
             // panel wanting 120 becomes 200 wide under a 200-wide trigger, and 160 wide under an
             // 80-wide one.
@@ -527,8 +527,8 @@ namespace LiquidGlass.Wpf
             {
                 // The trigger's radius and a fully rounded panel's radius both come from half the
                 // shorter side divided by the same constant; a fixed PanelRadius is used as given.
-                double expanded = Math.Min(_from.Width, _from.Height) / 2 / 1.528;
-                double resting = PanelRadius.IsFullyRounded ? Math.Min(_to.Width, _to.Height) / 2 / 1.528 : PanelRadius.Value;
+                double expanded = Math.Min(_from.Width, _from.Height) / 2 / GlassOptics.ContinuousExtent;
+                double resting = PanelRadius.IsFullyRounded ? Math.Min(_to.Width, _to.Height) / 2 / GlassOptics.ContinuousExtent : PanelRadius.Value;
                 _panel.Radius = GlassRadius.FromValue(Math.Max(0, GlassMath.Mix(expanded, resting, GlassMath.Sat(p))));
                 _panel.Lens?.SetShape(rect);
             }
@@ -537,7 +537,7 @@ namespace LiquidGlass.Wpf
             // 0.25.
             if (_list is not null) _list.Opacity = GlassMath.Sat((p - 0.35) / 0.5);
             _panel.Opacity = GlassMath.Sat(p * 4);
-            _panel.Legibility = 0.6 * GlassMath.Sat(p);
+            _panel.Legibility = GlassOptics.MenuLegibility * GlassMath.Sat(p);
             GlassScene.FindScene(_panel)?.RequestRealign();
         }
 

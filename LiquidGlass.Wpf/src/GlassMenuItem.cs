@@ -419,11 +419,11 @@ internal sealed class GlassMenuPanel : GlassSurface
     /// Kept here so a value set before the template creates Lens is not lost; OnApplyTemplate
     /// pushes it once Lens exists.
     /// </summary>
-    private double _legibility = 0.6;
+    private double _legibility = GlassOptics.MenuLegibility;
 
     /// <summary>Initializes a new instance.</summary>
     public GlassMenuPanel(GlassMenu menu)
-        : base(0.6) => this.Menu = menu;
+        : base(GlassOptics.MenuLegibility) => this.Menu = menu;
 
     /// <summary>Gets the owning menu.</summary>
     public GlassMenu Menu { get; }
