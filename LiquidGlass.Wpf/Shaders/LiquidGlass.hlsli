@@ -68,8 +68,8 @@ float4 RimOverlay(float x, float2 normal, float dark, float pixel, float4 tint)
     float sourceBand = saturate((x + 0.9) / edge + 0.5) * saturate(0.5 - x / edge);
     float reflection = wide * sourceBand;
     reflection /= 1 + 0.5 * (1 - reflection);
-    float see = 1 - saturate(-x / 4.5);
-    float rim = diffuse * 0.18 * see * see * perimeter;
+    float fade = 1 - saturate(-x / 4.5);
+    float rim = diffuse * 0.18 * fade * fade * perimeter;
     float lightAlpha = saturate(reflection * lerp(1, 0.82, dark) + rim * lerp(1, 0.4, dark));
 
     float inner = x - 0.5;

@@ -33,12 +33,11 @@ namespace LiquidGlass
         public static Rgba Overlay(double distance, double normalX, double normalY, bool dark,
             double pixel, Rgb? tint = null)
         {
-            double x = distance;
             double edge = Math.Max(pixel, 1e-6);
             // Picks the dark end of each Mix weight when dark is set.
-            double luminance = dark ? 1 : 0;
+            double darkness = dark ? 1 : 0;
 
-            double perimeter = GlassMath.Sat(0.5 - x / edge);
+            double perimeter = GlassMath.Sat(0.5 - distance / edge);
 
             // Zero unless the normal lies within Spread radians of straight up or down. The
             // diffuse term uses a narrower cone.
@@ -46,18 +45,18 @@ namespace LiquidGlass
             double diffuse = Math.Pow(GlassMath.Sat((Math.Abs(normalY) - DiffuseCos) / (1 - DiffuseCos)), 1.25);
             // A thin band from about 0.9 inside the edge out to the edge, antialiased over one
             // pixel, so the reflection hugs the outline.
-            double sourceBand = GlassMath.Sat((x + 0.9) / edge + 0.5) * GlassMath.Sat(0.5 - x / edge);
+            double sourceBand = GlassMath.Sat((distance + 0.9) / edge + 0.5) * GlassMath.Sat(0.5 - distance / edge);
             double reflection = wide * sourceBand;
             // Softens partial values while keeping 0 and 1 fixed: 0.5 becomes 0.4.
             reflection /= 1 + 0.5 * (1 - reflection);
             // Fades the rim glow to zero 4.5 units inside, the same depth as the raster's
             // InnerReach.
-            double see = 1 - GlassMath.Sat(-x / 4.5);
-            double rim = diffuse * 0.18 * see * see * perimeter;
-            double lightAlpha = GlassMath.Sat(reflection * GlassMath.Mix(1, 0.82, luminance)
-                + rim * GlassMath.Mix(1, 0.4, luminance));
+            double fade = 1 - GlassMath.Sat(-distance / 4.5);
+            double rim = diffuse * 0.18 * fade * fade * perimeter;
+            double lightAlpha = GlassMath.Sat(reflection * GlassMath.Mix(1, 0.82, darkness)
+                + rim * GlassMath.Mix(1, 0.4, darkness));
 
-            double inner = x - 0.5;
+            double inner = distance - 0.5;
             // The shadow band spans signed distances from 0 to 0.5, each side antialiased by one
             // pixel. shadowDepth rises from 0 at distance 0 to 1 at 0.5.
             double shadowDepth = 1 - GlassMath.Sat(-inner / 0.5);
@@ -69,7 +68,7 @@ namespace LiquidGlass
             double right = GlassMath.Sat((normalX - SideCos) / (1 - SideCos)) * shadow;
             double left = GlassMath.Sat((-normalX - SideCos) / (1 - SideCos)) * shadow;
             double shadowAlpha = (right / (1 + 0.4 * (1 - right)) + left / (1 + 0.4 * (1 - left)))
-                * GlassMath.Mix(0.48, 0.6, luminance);
+                * GlassMath.Mix(0.48, 0.6, darkness);
 
             // Over composition, with the light on top of the shadow.
             double alpha = lightAlpha + shadowAlpha * (1 - lightAlpha);
@@ -82,7 +81,7 @@ namespace LiquidGlass
                     lightAlpha * (0.45 + 0.55 * c.B), alpha);
             }
 
-            double white = GlassMath.Mix(1, 0.82, luminance) * lightAlpha;
+            double white = GlassMath.Mix(1, 0.82, darkness) * lightAlpha;
             return new Rgba(white, white, white, alpha);
         }
     }

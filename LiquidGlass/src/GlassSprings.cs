@@ -130,7 +130,6 @@ namespace LiquidGlass
             // The damping ratio, which selects one of the three closed-form cases below.
             double damping = options.Damping / (2 * omega);
             double displacement = value - target;
-            double initialVelocity = velocity;
             double nextDisplacement, nextVelocity;
 
             if (damping < 1)
@@ -140,7 +139,7 @@ namespace LiquidGlass
                 double damped = omega * Math.Sqrt(1 - damping * damping);
                 double decay = Math.Exp(-damping * omega * dt);
                 double c1 = displacement;
-                double c2 = (initialVelocity + damping * omega * displacement) / damped;
+                double c2 = (velocity + damping * omega * displacement) / damped;
                 double cosine = Math.Cos(damped * dt);
                 double sine = Math.Sin(damped * dt);
                 nextDisplacement = decay * (c1 * cosine + c2 * sine);
@@ -151,7 +150,7 @@ namespace LiquidGlass
             {
                 // Critically damped case: x(t) = e^(-ωt)(x0 + c2 t), with c2 = v0 + ω x0.
                 double decay = Math.Exp(-omega * dt);
-                double c2 = initialVelocity + omega * displacement;
+                double c2 = velocity + omega * displacement;
                 nextDisplacement = decay * (displacement + c2 * dt);
                 nextVelocity = decay * (c2 - omega * (displacement + c2 * dt));
             }
@@ -162,7 +161,7 @@ namespace LiquidGlass
                 double discriminant = omega * Math.Sqrt(damping * damping - 1);
                 double rate1 = -damping * omega + discriminant;
                 double rate2 = -damping * omega - discriminant;
-                double c2 = (initialVelocity - rate1 * displacement) / (rate2 - rate1);
+                double c2 = (velocity - rate1 * displacement) / (rate2 - rate1);
                 double c1 = displacement - c2;
                 double first = Math.Exp(rate1 * dt);
                 double second = Math.Exp(rate2 * dt);
