@@ -272,9 +272,8 @@ public class GlassProgressiveBlur : FrameworkElement
 
             // Each stage covers the band grown by the level's reach on every side; with reach 10,
             // band (0, 220, 400, 80) becomes (-10, 210, 420, 100).
-            var overhang = level.Reach;
-            var inner = new Rect(band.X - overhang, band.Y - overhang,
-                band.Width + 2 * overhang, band.Height + 2 * overhang);
+            var inner = new Rect(band.X - level.Reach, band.Y - level.Reach,
+                band.Width + 2 * level.Reach, band.Height + 2 * level.Reach);
 
             foreach (var stage in level.Stages)
             {
@@ -432,8 +431,7 @@ public class GlassProgressiveBlur : FrameworkElement
                 // applies to content that is already blurred, with no stages or brushes.
                 if (pass > 0 && _nestPasses)
                 {
-                    var flush = new Border { Child = content, IsHitTestVisible = false };
-                    content = flush;
+                    content = new Border { Child = content, IsHitTestVisible = false };
                 }
                 else if (pass > 0)
                 {
@@ -445,8 +443,7 @@ public class GlassProgressiveBlur : FrameworkElement
 
                     // The rectangle paints the previous pass through the
                     // stage's live brush and carries the next blur.
-                    var bridge = new Rectangle { Fill = stage.Brush, IsHitTestVisible = false };
-                    content = bridge;
+                    content = new Rectangle { Fill = stage.Brush, IsHitTestVisible = false };
                 }
 
                 // The blur goes on whichever element is now outermost; when radii is empty the

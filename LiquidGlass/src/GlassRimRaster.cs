@@ -69,9 +69,9 @@ namespace LiquidGlass
             double pixel = 1 / scale;
             // Padding in pixels on each side. At scale 2 it is 4, so a 100 by 40 shape becomes 208
             // by 88 pixels.
-            int blurPoints = (int)Math.Ceiling(1.5 * scale) + 1;
-            int pixelWidth = (int)Math.Ceiling(width * scale) + 2 * blurPoints;
-            int pixelHeight = (int)Math.Ceiling(height * scale) + 2 * blurPoints;
+            int padding = (int)Math.Ceiling(1.5 * scale) + 1;
+            int pixelWidth = (int)Math.Ceiling(width * scale) + 2 * padding;
+            int pixelHeight = (int)Math.Ceiling(height * scale) + 2 * padding;
             // Zero-filled, so every skipped pixel stays fully transparent.
             byte[] pixels = new byte[pixelWidth * pixelHeight * 4];
 
@@ -85,20 +85,20 @@ namespace LiquidGlass
             {
                 // Pixel-center row position in points, with the origin at the shape's center. At
                 // scale 2 and height 40, the first unpadded row sits at -19.75.
-                double y = (row - blurPoints + 0.5) * pixel - hh;
+                double y = (row - padding + 0.5) * pixel - hh;
                 // Marks rows that clear both the corner regions and reach from the top and bottom
                 // edges. Including Extent keeps a corner's curved field from ever being skipped.
                 bool interiorBand = Math.Abs(y) < hh - Math.Max(parameters.Extent, reach);
                 for (int column = 0; column < pixelWidth; column++)
                 {
-                    double x = (column - blurPoints + 0.5) * pixel - hw;
+                    double x = (column - padding + 0.5) * pixel - hw;
                     if (interiorBand && Math.Abs(x) < hw - reach)
                     {
                         // first is the first column whose center has |x| >= hw - reach, and the
                         // loop's increment lands on it. For width 100 at scale 2 with reach 5.5,
                         // first is 193, whose center is 44.75 against a bound of 44.5. Every
                         // skipped column would fail the depth test below anyway.
-                        int first = (int)Math.Ceiling((width - reach) * scale + blurPoints - 0.5);
+                        int first = (int)Math.Ceiling((width - reach) * scale + padding - 0.5);
                         column = Math.Max(column, first - 1);
                         continue;
                     }
@@ -125,7 +125,7 @@ namespace LiquidGlass
                 }
             }
 
-            return new RimImage(pixelWidth, pixelHeight, blurPoints, pixel, pixels);
+            return new RimImage(pixelWidth, pixelHeight, padding, pixel, pixels);
         }
     }
 }

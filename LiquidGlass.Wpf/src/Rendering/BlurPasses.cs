@@ -15,13 +15,13 @@ internal static class BlurPasses
         if (!(sigma > 0) || !(scale > 0) || double.IsInfinity(sigma) || double.IsInfinity(scale)) return [];
         double wanted = 3 * sigma * scale;
         // The small epsilon keeps a radius of exactly 100 at one pass.
-        int dynamic = Math.Max(1, (int)Math.Ceiling(wanted * wanted / (MaxDeviceRadius * MaxDeviceRadius) - 1e-9));
-        double uniform = Math.Round(wanted / Math.Sqrt(dynamic));
+        int count = Math.Max(1, (int)Math.Ceiling(wanted * wanted / (MaxDeviceRadius * MaxDeviceRadius) - 1e-9));
+        double uniform = Math.Round(wanted / Math.Sqrt(count));
         if (uniform < 1) return [];
         // The extra half survives the Floor in RenderedSigma and gives back the whole-pixel
         // radius.
         double radius = (uniform + .5) / scale;
-        double[] passes = new double[dynamic];
+        double[] passes = new double[count];
         Array.Fill(passes, radius);
         return passes;
     }

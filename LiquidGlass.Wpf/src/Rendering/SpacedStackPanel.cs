@@ -70,7 +70,7 @@ internal sealed class SpacedStackPanel : Panel
     {
         var horizontal = Orientation == Orientation.Horizontal;
         var offset = 0d;
-        var lines = 0;
+        var visibleChildren = 0;
 
         foreach (UIElement child in InternalChildren)
         {
@@ -80,7 +80,7 @@ internal sealed class SpacedStackPanel : Panel
                 child.Arrange(default);
                 continue;
             }
-            if (lines++ > 0)
+            if (visibleChildren++ > 0)
             {
                 offset += Spacing;
             }
