@@ -605,7 +605,7 @@ namespace LiquidGlass.Wpf
             // Follows visual parents for Visuals and logical parents otherwise, so a non-visual
             // source such as a text element can still be traced up to the panel or the trigger.
             for (DependencyObject? current = node; current is not null; current = current is Visual
-                ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                ? VisualTreeHelper.GetParent(current)
                 : LogicalTreeHelper.GetParent(current))
                 if (current == ancestor) return true;
             return false;

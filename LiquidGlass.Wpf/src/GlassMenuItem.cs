@@ -297,8 +297,8 @@ public sealed class GlassMenuAutomationPeer : FrameworkElementAutomationPeer, Sy
     private GlassMenu Menu => (GlassMenu)this.Owner;
 
     /// <inheritdoc />
-    public System.Windows.Automation.ExpandCollapseState ExpandCollapseState =>
-        this.Menu.IsOpen ? System.Windows.Automation.ExpandCollapseState.Expanded : System.Windows.Automation.ExpandCollapseState.Collapsed;
+    public ExpandCollapseState ExpandCollapseState =>
+        this.Menu.IsOpen ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed;
 
     /// <inheritdoc />
     public void Expand()
@@ -328,9 +328,9 @@ public sealed class GlassMenuAutomationPeer : FrameworkElementAutomationPeer, Sy
     internal void RaiseExpandCollapseChanged(bool oldValue, bool newValue)
     {
         this.RaisePropertyChangedEvent(
-            System.Windows.Automation.ExpandCollapsePatternIdentifiers.ExpandCollapseStateProperty,
-            oldValue ? System.Windows.Automation.ExpandCollapseState.Expanded : System.Windows.Automation.ExpandCollapseState.Collapsed,
-            newValue ? System.Windows.Automation.ExpandCollapseState.Expanded : System.Windows.Automation.ExpandCollapseState.Collapsed);
+            ExpandCollapsePatternIdentifiers.ExpandCollapseStateProperty,
+            oldValue ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed,
+            newValue ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed);
     }
 
     protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Button;
@@ -363,8 +363,8 @@ internal sealed class GlassMenuTriggerAutomationPeer : ButtonAutomationPeer, Sys
     public GlassMenuTriggerAutomationPeer(GlassButton owner, GlassMenu menu)
         : base(owner) => this._menu = menu;
 
-    public System.Windows.Automation.ExpandCollapseState ExpandCollapseState =>
-        this._menu.IsOpen ? System.Windows.Automation.ExpandCollapseState.Expanded : System.Windows.Automation.ExpandCollapseState.Collapsed;
+    public ExpandCollapseState ExpandCollapseState =>
+        this._menu.IsOpen ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed;
 
     public void Expand()
     {
@@ -396,9 +396,9 @@ internal sealed class GlassMenuTriggerAutomationPeer : ButtonAutomationPeer, Sys
     internal void RaiseExpandCollapseChanged(bool oldValue, bool newValue)
     {
         this.RaisePropertyChangedEvent(
-            System.Windows.Automation.ExpandCollapsePatternIdentifiers.ExpandCollapseStateProperty,
-            oldValue ? System.Windows.Automation.ExpandCollapseState.Expanded : System.Windows.Automation.ExpandCollapseState.Collapsed,
-            newValue ? System.Windows.Automation.ExpandCollapseState.Expanded : System.Windows.Automation.ExpandCollapseState.Collapsed);
+            ExpandCollapsePatternIdentifiers.ExpandCollapseStateProperty,
+            oldValue ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed,
+            newValue ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed);
     }
 
     protected override string GetClassNameCore() => nameof(GlassMenu);
@@ -571,7 +571,7 @@ public sealed class GlassMenuItemAutomationPeer : FrameworkElementAutomationPeer
     private GlassMenuItem Item => (GlassMenuItem)this.Owner;
 
     /// <inheritdoc />
-    public System.Windows.Automation.ToggleState ToggleState => this.Item.IsChecked ? System.Windows.Automation.ToggleState.On : System.Windows.Automation.ToggleState.Off;
+    public ToggleState ToggleState => this.Item.IsChecked ? ToggleState.On : ToggleState.Off;
 
     /// <inheritdoc />
     public void Invoke()
@@ -602,9 +602,9 @@ public sealed class GlassMenuItemAutomationPeer : FrameworkElementAutomationPeer
     internal void RaiseToggleChanged(bool oldValue, bool newValue)
     {
         this.RaisePropertyChangedEvent(
-            System.Windows.Automation.TogglePatternIdentifiers.ToggleStateProperty,
-            oldValue ? System.Windows.Automation.ToggleState.On : System.Windows.Automation.ToggleState.Off,
-            newValue ? System.Windows.Automation.ToggleState.On : System.Windows.Automation.ToggleState.Off);
+            TogglePatternIdentifiers.ToggleStateProperty,
+            oldValue ? ToggleState.On : ToggleState.Off,
+            newValue ? ToggleState.On : ToggleState.Off);
     }
 
     protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.MenuItem;

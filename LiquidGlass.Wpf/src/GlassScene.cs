@@ -144,7 +144,7 @@ public class GlassScene : FrameworkElement
     public static bool GetIsDark(DependencyObject element) => (bool)Require(element).GetValue(IsDarkProperty);
 
     private static readonly DependencyPropertyKey ContentForegroundPropertyKey = DependencyProperty.RegisterAttachedReadOnly(
-        "ContentForeground", typeof(Brush), typeof(GlassScene), new FrameworkPropertyMetadata(LiquidGlass.Wpf.Rendering.GlassBrushes.ForegroundLight));
+        "ContentForeground", typeof(Brush), typeof(GlassScene), new FrameworkPropertyMetadata(GlassBrushes.ForegroundLight));
     public static readonly DependencyProperty ContentForegroundProperty = ContentForegroundPropertyKey.DependencyProperty;
     public static Brush GetContentForeground(DependencyObject element) => (Brush)Require(element).GetValue(ContentForegroundProperty);
 

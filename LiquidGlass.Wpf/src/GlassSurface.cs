@@ -12,7 +12,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media;
 using LiquidGlass.Wpf.Rendering;
-using WpfVisual = System.Windows.Media.Visual;
 
 namespace LiquidGlass.Wpf;
 

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using LiquidGlass.Wpf.Rendering;
-using WpfPoint = System.Windows.Point;
 
 namespace LiquidGlass.Wpf;
 
@@ -64,7 +63,7 @@ public class GlassSwitch : System.Windows.Controls.Primitives.ToggleButton, IGla
     /// <summary>
     /// Set on press and cleared on release; OnMouseMove ignores moves while it is null.
     /// </summary>
-    private WpfPoint? _pressPoint;
+    private Point? _pressPoint;
     private double _pressPosition;
     private bool _dragging;
     /// <summary>
@@ -95,9 +94,9 @@ public class GlassSwitch : System.Windows.Controls.Primitives.ToggleButton, IGla
         GlassScene.AddContentForegroundOwner(typeof(GlassSwitch));
     }
 
-    public System.Windows.Media.Color? Tint
+    public Color? Tint
     {
-        get => (System.Windows.Media.Color?)GetValue(TintProperty);
+        get => (Color?)GetValue(TintProperty);
         set => SetValue(TintProperty, value);
     }
 
@@ -349,7 +348,7 @@ public class GlassSwitch : System.Windows.Controls.Primitives.ToggleButton, IGla
             _thumb.ContrastFace = on ? SystemColors.HighlightTextBrush : SystemColors.ControlTextBrush;
         }
 
-        System.Windows.Media.Color target;
+        Color target;
 
         if (highContrast)
         {

@@ -113,7 +113,7 @@ internal static class GlassSystemSettings
         }
         _tierHooked = true;
         // The render tier is not part of the snapshot, so its change notifies unconditionally.
-        System.Windows.Media.RenderCapability.TierChanged += (_, _) => NotifyChanged();
+        RenderCapability.TierChanged += (_, _) => NotifyChanged();
     }
 
     /// <summary>
