@@ -172,7 +172,7 @@ internal sealed class GlassInteraction : IGlassAnimation
         // surface.
         double width = Math.Max(1, _surface.ActualWidth);
         double height = Math.Max(1, _surface.ActualHeight);
-        double diag = Math.Max(width, height);
+        double longer = Math.Max(width, height);
         GlassMotion motion = GlassResolve.Motion(_surface);
 
         if (_pointer)
@@ -180,9 +180,9 @@ internal sealed class GlassInteraction : IGlassAnimation
             Point point = Mouse.GetPosition(_surface);
             // A small plane follows the pointer's offset from the press point; a larger one
             // stretches only by how far the pointer has left its bounds.
-            bool small = diag <= 0.45 * 160;
-            // A diagonal of 72 or less counts as small. On a larger surface, a pointer at x = 250
-            // over a 200-wide surface gives dx 50, and a pointer inside the bounds gives 0.
+            bool small = longer <= 0.45 * 160;
+            // A longer side of 72 or less counts as small. On a larger surface, a pointer at
+            // x = 250 over a 200-wide surface gives dx 50, and a pointer inside the bounds gives 0.
             double dx = small ? point.X - _pressPoint.X : point.X - GlassMath.Clamp(point.X, 0, width);
             double dy = small ? point.Y - _pressPoint.Y : point.Y - GlassMath.Clamp(point.Y, 0, height);
             double limit = GlassInteractionModel.StretchLimit(width, height);
@@ -222,10 +222,10 @@ internal sealed class GlassInteraction : IGlassAnimation
         }
 
         bool live = motion == GlassMotion.Full;
-        // Only full motion adds press and stretch. The press swell is 8/diag, capped at 0.16, per
+        // Only full motion adds press and stretch. The press swell is 8/longer, capped at 0.16, per
         // unit of press, so a 100-wide surface swells 8% at full press.
-        double press = live ? Math.Min(0.16, 8.0 / diag) * _press.Value : 0;
-        double cap = diag <= 0.45 * 160 ? 0.2 : 0.12;
+        double press = live ? Math.Min(0.16, 8.0 / longer) * _press.Value : 0;
+        double cap = longer <= 0.45 * 160 ? 0.2 : 0.12;
         double sx = live ? Math.Min(cap, 0.5 * Math.Abs(_tx.Value) / width + 7e-5 * Math.Abs(_tx.Velocity) + 5e-5 * Math.Abs(_carried.X)) : 0;
         double sy = live ? Math.Min(cap, 0.5 * Math.Abs(_ty.Value) / height + 7e-5 * Math.Abs(_ty.Velocity) + 5e-5 * Math.Abs(_carried.Y)) : 0;
         _scale.CenterX = width / 2;
