@@ -278,15 +278,15 @@ public class GlassTabBar : ListBox, IGlassAnimation
         else if (_drag is { Moved: true })
         {
             var boxes = ItemBoxes();
-            // thumb is the wanted lens centre. The lens takes the length of the nearest enabled
+            // center is the wanted lens centre. The lens takes the length of the nearest enabled
             // tab and is clamped inside the span of all tabs. Example: tabs span 0 to 300, the
             // nearest tab is 100 long and the pointer is at 20, so the centre clamps to 50 and the
             // position target is 0.
-            var thumb = Along(Mouse.GetPosition(_lensHost)) - _drag.Grab;
-            var nearest = Nearest(thumb)?.Length ?? selected.Length;
+            var center = Along(Mouse.GetPosition(_lensHost)) - _drag.Grab;
+            var nearest = Nearest(center)?.Length ?? selected.Length;
             var min = boxes.Min(b => b.Pos);
             var max = boxes.Max(b => b.Pos + b.Length);
-            var pos = GlassMath.Clamp(thumb, min + nearest / 2, max - nearest / 2);
+            var pos = GlassMath.Clamp(center, min + nearest / 2, max - nearest / 2);
             var opts = GlassResolve.Spring(GlassSprings.TrackWhileDragging(nearest, selected.Thickness), motion);
             _pos.Animate(pos - nearest / 2, opts);
             _length.Animate(nearest, opts);
