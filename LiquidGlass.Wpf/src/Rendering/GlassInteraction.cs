@@ -126,14 +126,9 @@ internal sealed class GlassInteraction : IGlassAnimation
         _input.RemoveHandler(UIElement.KeyUpEvent, new KeyEventHandler(OnKeyUp));
         _input.RemoveHandler(UIElement.LostKeyboardFocusEvent, new KeyboardFocusChangedEventHandler(OnLostFocus));
         _input.IsEnabledChanged -= OnEnabledChanged;
-        // Release and Settle restart the frame loop, so Stop must come after them. Without a
-        // pointer press, Settle runs directly to end any keyboard press. Reset then leaves the
-        // springs and the transform at rest.
-        _keyboard = false;
-        if (_pointer) Release();
-        else Settle();
-        GlassFrameLoop.Stop(this);
-        Reset();
+        // Ends any pointer or key press at once: the capture is released, the loop stopped, the
+        // springs and the transform left at rest and the pressed state cleared.
+        Cancel();
     }
 
     /// <summary>
